@@ -235,7 +235,7 @@ namespace ni.auth.client
 
         public byte[] EndOpenEncryptKey(IAsyncResult result)
         {
-            return ((Task<byte[]>)result).Result;
+            return ((Task<byte[]>)result).GetAwaiter().GetResult();
         }
 
         public IAsyncResult BeginCloseEncryptKey(AsyncCallback callback, object state)
@@ -245,12 +245,15 @@ namespace ni.auth.client
 
         public void EndCloseEncryptKey(IAsyncResult result)
         {
-            ((Task<byte[]>)result).Wait();
+            ((Task<byte[]>)result).GetAwaiter().GetResult();
         }
 
-        private static IAsyncResult CompleteLater(Func<byte[]> operation, AsyncCallback callback, object state)
+        /// <summary>
+        /// The key service answers only a signed-in session; else the call ends with its response code.
+        /// </summary>
+        private IAsyncResult CompleteLater(Func<byte[]> operation, AsyncCallback callback, object state)
         {
-            Task<byte[]> task = new Task<byte[]>(unused => operation(), state);
+            Task<byte[]> task = new Task<byte[]>(unused => (SessionCookie != null) ? operation() : throw new RequestFailedException(HttpStatusCode.Unauthorized), state);
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 task.RunSynchronously();
@@ -274,6 +277,17 @@ namespace ni.auth.client
 
         public class OperationInProgressException : Exception
         {
+        }
+
+        private class RequestFailedException : Exception
+        {
+            public RequestFailedException(HttpStatusCode code)
+                : base("The server answered " + code)
+            {
+                Code = code;
+            }
+
+            public HttpStatusCode Code { get; private set; }
         }
     }
 }

@@ -345,6 +345,14 @@ public class PluginTests : IClassFixture<PluginHost>
         Assert.Null(authenticator.EncryptKey);
         Assert.Throws<ArgumentException>(() => authenticator.EndOpenEncryptKey(Task.CompletedTask));
         Assert.Throws<ArgumentException>(() => authenticator.EndCloseEncryptKey(Task.CompletedTask));
+
+        // Without a session the server refuses the key, and its response code becomes a WebException.
+        DefaultSCS.CreateNIAuthSession("=unparsed", "admin", "secret", null, null);
+        authenticator.BeginOpenEncryptKey(result => opened = result, null);
+        authenticator.BeginCloseEncryptKey(result => closed = result, null);
+        Run();
+        Assert.Equal(WebExceptionStatus.UnknownError, Assert.Throws<WebException>(() => authenticator.EndOpenEncryptKey(opened)).Status);
+        Assert.Equal(WebExceptionStatus.UnknownError, Assert.Throws<WebException>(() => authenticator.EndCloseEncryptKey(closed)).Status);
     }
 
     [Fact]

@@ -584,6 +584,12 @@ namespace NationalInstruments.Config.MAX
         {
             // Only GetServerPublicKey requests will hit this point,
             // and any response code other than 200 is a failure.
+            // The reflected call wraps what it throws, so the coded exception is the inner one.
+            if (ex is TargetInvocationException)
+            {
+                ex = ex.InnerException;
+            }
+
             Type exceptionType = ex.GetType();
             PropertyInfo codeInfo = exceptionType.GetProperty("Code", typeof(HttpStatusCode));
             if (codeInfo != null)
