@@ -843,9 +843,9 @@ namespace NationalInstruments.Config.MAX
                     {
                         if (hosts.Length > 0)
                         {
-                            // The output is newline-separated, while this setter and the
-                            // AlternateRedirectTargets query parameter split on semicolons. For
-                            // example, alternates a and b read back as "a\nb".
+                            // The output is newline-separated, and this setter takes it back as
+                            // well as the semicolons of the AlternateRedirectTargets query
+                            // parameter. For example, alternates a and b read back as "a\nb".
                             hosts.Append("\n");
                         }
 
@@ -865,7 +865,7 @@ namespace NationalInstruments.Config.MAX
                         }
                         else
                         {
-                            string[] hosts = value.Split(';');
+                            string[] hosts = value.Split(';', '\n');
                             _owner._altTargetUris = new Uri[hosts.Length];
                             // New alternates take scheme and port from the current target, not
                             // from the previous alternates.
