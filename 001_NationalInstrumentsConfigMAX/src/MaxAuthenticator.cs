@@ -80,8 +80,8 @@ namespace NationalInstruments.Config.MAX
 
         internal void ChangeCredentials(string username, string password, string netscapeCookieString, string base64Salt, string base64Key)
         {
-            // Comparison ignores case for username, password and cookie, so credentials differing
-            // only in case do not rebuild the authenticator; permissions are refreshed either way.
+            // Comparison ignores case for the username alone, so a username differing only in
+            // case does not rebuild the authenticator; permissions are refreshed either way.
             if (!CredentialsMatchCurrent(username, password, netscapeCookieString))
             {
                 CreateNIAuth(username, password, netscapeCookieString, true, base64Salt, base64Key);
@@ -95,8 +95,8 @@ namespace NationalInstruments.Config.MAX
         {
             return _currentNIAuthenticator != null
                 && string.Equals(_currentNIAuthenticator.Username, username, StringComparison.InvariantCultureIgnoreCase)
-                && string.Equals(_currentNIAuthenticator.Password, password, StringComparison.InvariantCultureIgnoreCase)
-                && string.Equals(_currentCookieString, netscapeCookie, StringComparison.InvariantCultureIgnoreCase);
+                && string.Equals(_currentNIAuthenticator.Password, password, StringComparison.Ordinal)
+                && string.Equals(_currentCookieString, netscapeCookie, StringComparison.Ordinal);
         }
 
         private NIAuthenticator CurrentAuthenticator
