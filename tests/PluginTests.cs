@@ -23,13 +23,24 @@ public class PluginHost
         NIAuthenticator.AddAccount("viewer", "view", "ViewSettings");
         NIAuthenticator.AddAccount("auditor", "audit", "GetSystemConfiguration");
 
-        // Before the page is hosted, the plug-in takes the authenticator of the program that loads it.
+        // Before the page is hosted, the plug-in takes the authenticator of the program that loads it, which
+        // signs in and out on it.
         NIAuthenticator.Instance = new NIAuthenticator(new Uri("http://localhost:3582/"));
         Assert.True(ExternalHostApp.Current.Authenticator.IsReadyForUse);
+        ExternalHostApp.Current.Authenticator.LoginCompleted += (sender, e) => Completed.Add("login " + e.Code + " " + e.UserState);
+        ExternalHostApp.Current.Authenticator.LogoutCompleted += (sender, e) => Completed.Add("logout " + e.Code + " " + e.UserState);
+        NIAuthenticator.Instance.Login("admin", "secret", 1);
+        NIAuthenticator.Instance.Logout(2);
+        Deployment.Current.Dispatcher.Run();
         HtmlPage.Window.SetProperty("external", External);
     }
 
     public ScriptObject External { get; } = new ScriptObject();
+
+    /// <summary>
+    /// The login and logout completions that the plug-in forwarded, as "login Code UserState".
+    /// </summary>
+    public List<string> Completed { get; } = new List<string>();
 
     /// <summary>
     /// The host's functions that the plug-in called, as "Name(arguments)".
@@ -295,17 +306,7 @@ public class PluginTests : IClassFixture<PluginHost>
     [Fact]
     public void LoginAndLogoutCompletionIsForwarded()
     {
-        List<string> completed = new List<string>();
-        MaxLoginLogoutEventHandler login = (sender, e) => completed.Add("login " + e.Code + " " + e.UserState);
-        MaxLoginLogoutEventHandler logout = (sender, e) => completed.Add("logout " + e.Code + " " + e.UserState);
-        _app.Authenticator.LoginCompleted += login;
-        _app.Authenticator.LogoutCompleted += logout;
-        NIAuthenticator.Instance.Login("admin", "secret", 1);
-        NIAuthenticator.Instance.Logout(2);
-        Run();
-        _app.Authenticator.LoginCompleted -= login;
-        _app.Authenticator.LogoutCompleted -= logout;
-        Assert.Equal(new[] { "login OK 1", "logout OK 2" }, completed);
+        Assert.Equal(new[] { "login OK 1", "logout OK 2" }, _host.Completed);
     }
 
     [Fact]

@@ -108,9 +108,15 @@ namespace NationalInstruments.Config.MAX
             }
             set
             {
-                // Handlers are added to each new authenticator, and nothing here removes them from
-                // the one being replaced, so an old instance can still raise events into this
-                // object.
+                // Handlers move from the authenticator being replaced to the new one, so an old
+                // instance raises no events into this object.
+                if (_currentNIAuthenticator != null)
+                {
+                    _currentNIAuthenticator.PermissionsChanged -= Authenticator_PermissionsChanged;
+                    _currentNIAuthenticator.LoginCompleted -= Authenticator_LoginCompleted;
+                    _currentNIAuthenticator.LogoutCompleted -= Authenticator_LogoutCompleted;
+                }
+
                 value.PermissionsChanged += Authenticator_PermissionsChanged;
                 value.LoginCompleted += Authenticator_LoginCompleted;
                 value.LogoutCompleted += Authenticator_LogoutCompleted;
