@@ -35,8 +35,7 @@ namespace AppendDAT
 			if (args.Length != ValidArgsNumber)
 			{
 				Console.WriteLine("Invalid Arguments\nProper usage {0}",Usage);
-				// Every failure exits with code 0, so callers cannot tell failure from success by
-				// exit code.
+				// Argument failures exit with code 0; a failed append or removal exits with 1.
 				System.Environment.Exit(0);
 			}
 
@@ -91,7 +90,7 @@ namespace AppendDAT
 			catch (Exception e)
 			{
 				Console.WriteLine(e.Message);
-				System.Environment.Exit(0);
+				System.Environment.Exit(1);
 			}
 		}
 
@@ -167,7 +166,7 @@ namespace AppendDAT
 					myVSDATWriter.Close();
 				Console.WriteLine("Error remnoving lines from VS.NET msee_cs.dat file.");
 				Console.WriteLine(e.Message);
-				System.Environment.Exit(0);
+				System.Environment.Exit(1);
 			}
 		}
 		
@@ -212,7 +211,7 @@ namespace AppendDAT
 					myTextWriter.Close();
 				Console.WriteLine("Error appending VS.NET msee_cs.dat file.");
 				Console.WriteLine(e.Message);
-				System.Environment.Exit(0);
+				System.Environment.Exit(1);
 			}
 		}
 		
