@@ -46,7 +46,7 @@ namespace NationalInstruments.Config.MAX
 
             // Determine the target host the browser provided in the URL.
 
-            string url = null;
+            string value = null;
 
             // The scheme used for the redirect target. Since Silverlight
             // applications do not normally have a web scheme, use "http"
@@ -62,13 +62,12 @@ namespace NationalInstruments.Config.MAX
             // Look for a TargetMacAddress query parameter. This represents
             // the target to which the reset should be redirected.
 
-            bool hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("TargetMacAddress", out url);
-            // The url variable is reused for every query parameter read below. When
-            // TargetMacAddress is missing or empty, the field stays null and the framework is not
-            // given one.
-            if (hasValue && !string.IsNullOrEmpty(url))
+            bool hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("TargetMacAddress", out value);
+            // When TargetMacAddress is missing or empty, the field stays null and the framework is
+            // not given one.
+            if (hasValue && !string.IsNullOrEmpty(value))
             {
-                _targetMacAddress = url;
+                _targetMacAddress = value;
                 _sysFramework.TargetMacAddress = _targetMacAddress;
             }
 
@@ -76,10 +75,10 @@ namespace NationalInstruments.Config.MAX
             // we will use it for the target host. Otherwise, assume localhost.
             string host = HtmlPage.Document.DocumentUri.Host;
 
-            hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("RedirectTarget", out url);
-            if (hasValue && !string.IsNullOrEmpty(url))
+            hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("RedirectTarget", out value);
+            if (hasValue && !string.IsNullOrEmpty(value))
             {
-                host = url;
+                host = value;
             }
 
             if (string.IsNullOrEmpty(host))
@@ -95,12 +94,12 @@ namespace NationalInstruments.Config.MAX
             // Look for a TargetPort query parameter. If one is found,
             // we will use it for the target port.
            
-            hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("TargetPort", out url);
-            if (hasValue && !string.IsNullOrEmpty(url))
+            hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("TargetPort", out value);
+            if (hasValue && !string.IsNullOrEmpty(value))
             {
                 int port = 0;
                 // A TargetPort that is not numeric is ignored, and the page's port stays.
-                if (int.TryParse(url, out port))
+                if (int.TryParse(value, out port))
                 {
                     builder.Port = port;
                 }
@@ -116,10 +115,10 @@ namespace NationalInstruments.Config.MAX
             // target hosts the browser might use to connect to the client
             // system. This list is semi-colon delimited.
 
-            hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("AlternateRedirectTargets", out url);
-            if (hasValue && !string.IsNullOrEmpty(url))
+            hasValue = System.Windows.Browser.HtmlPage.Document.QueryString.TryGetValue("AlternateRedirectTargets", out value);
+            if (hasValue && !string.IsNullOrEmpty(value))
             {
-                string[] hosts = url.Split(';');
+                string[] hosts = value.Split(';');
                 _altTargetUris = new Uri[hosts.Length];
                 for (int i = 0; i < hosts.Length; i++)
                 {
@@ -136,11 +135,11 @@ namespace NationalInstruments.Config.MAX
 
             // Configure the use of the default proxy server.
 
-            bool useProxy = HtmlPage.Document.QueryString.TryGetValue("UseProxy", out url);
+            bool useProxy = HtmlPage.Document.QueryString.TryGetValue("UseProxy", out value);
 
             // Only the exact lowercase "yes" enables the proxy. Any other value, or no parameter,
             // leaves the framework's defaults and request factory in place.
-            if (useProxy && (url == "yes"))
+            if (useProxy && (value == "yes"))
             {
                 _sysFramework.UseProxy = true;
 
