@@ -308,7 +308,7 @@ namespace NationalInstruments.Config.MAX
                 // A failed handshake clears _external, which makes IsHostedOutsideWIF false. Every
                 // later bridge call then becomes a no-op. Clearing Owner makes the scriptable
                 // members' null-guarded setters and methods do nothing.
-                if (!result.GetValueOrDefault() || !result.HasValue)
+                if (result != true)
                 {
                     // Initial handshake unsuccessful, unregister scriptable object.
                     _external = null;
