@@ -14,7 +14,7 @@ namespace NationalInstruments.Config.MAX
     public class MaxAuthenticator : IAuthenticator2, IAuthenticator
     {
         /// <summary>
-        /// This constructor is internal so MaxPortal.Current can have ownership
+        /// This constructor is internal so ExternalHostApp.Current can have ownership
         /// of the instance.
         /// </summary>
         internal MaxAuthenticator()
@@ -46,11 +46,11 @@ namespace NationalInstruments.Config.MAX
             {
                 string username = CurrentAuthenticator.Username;
                 string password = CurrentAuthenticator.Password;
-                string netscapeCookie = CurrentAuthenticator.SessionCookie == null ?
+                string cookieString = CurrentAuthenticator.SessionCookie == null ?
                     string.Empty : CurrentAuthenticator.SessionCookie.ToString();
                 string base64Salt = (CurrentAuthenticator.Salt == null) ? null : Convert.ToBase64String(CurrentAuthenticator.Salt);
                 string base64Key = (CurrentAuthenticator.Key == null) ? null : Convert.ToBase64String(CurrentAuthenticator.Key);
-                CreateNIAuth(username, password, netscapeCookie, false, base64Salt, base64Key);
+                CreateNIAuth(username, password, cookieString, false, base64Salt, base64Key);
             }
         }
 

@@ -1,7 +1,7 @@
 namespace NationalInstruments.Config.MAX
 {
     /// <summary>
-    /// Buttons that can appear in a message box displayed by MaxPortal.ShowMessageBox.
+    /// Buttons that can appear in a message box displayed by ExternalHostApp.ShowMessageBox.
     /// These values were copied from the LabVIEW 10 version of MessageBox.Buttons.
     /// </summary>
     public enum MaxMessageBoxButton
@@ -16,7 +16,7 @@ namespace NationalInstruments.Config.MAX
     }
 
     /// <summary>
-    /// Icons that can appear in a message box displayed by MaxPortal.ShowMessageBox.
+    /// Icons that can appear in a message box displayed by ExternalHostApp.ShowMessageBox.
     /// These values were copied from the LabVIEW 10 version of MessageBox.Icons.
     /// </summary>
     public enum MaxMessageBoxIcon
@@ -32,7 +32,7 @@ namespace NationalInstruments.Config.MAX
     }
 
     /// <summary>
-    /// Results from closing a message box displayed by MaxPortal.ShowMessageBox.
+    /// Results from closing a message box displayed by ExternalHostApp.ShowMessageBox.
     /// These values were copied from the LabVIEW 10 version of MessageBox.Result.
     /// </summary>
     public enum MaxMessageBoxResult
